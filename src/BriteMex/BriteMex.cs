@@ -29,6 +29,7 @@ namespace BriteMex
             }
             catch (System.Exception) 
             {
+                microscope = null;
                 return false;
             }
         }
@@ -751,7 +752,7 @@ namespace BriteMex
         {
             try
             {
-                microscope.Patterning.Pause();
+                microscope.Imaging.StopAcquisition();
                 return true;
             }
             catch (System.Exception)
