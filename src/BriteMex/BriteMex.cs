@@ -386,7 +386,7 @@ namespace BriteMex
                 microscope.Beams.ElectronBeam.Scanning.Resolution.Value = resolution;
                 double resolutionWidth = double.Parse(resolution.Split('x')[0]);
                 double resolutionHeight = double.Parse(resolution.Split('x')[1]);
-                mag = imageWidth / resolutionWidth;
+                mag = resolutionWidth / rect.Width;
                 AutoScript.Libraries.SdbMicroscope.Structures.Rectangle scanRect = new AutoScript.Libraries.SdbMicroscope.Structures.Rectangle((double)rect.X / resolutionWidth, (double)rect.Y / resolutionHeight, (double)rect.Width / resolutionWidth, (double)rect.Height / resolutionHeight);
                 GrabFrameSettings grabSetting = new GrabFrameSettings(resolution, dwellTime, 8, scanRect);
                 AdornedImage image = microscope.Imaging.GrabFrame(grabSetting);

@@ -55,6 +55,7 @@ namespace BriteMex.Tests
             byte[] frame = Frame(api), part = null;
             double mag = 0;
             Assert.True(api.RunAcquireImageRect(768, 512, new Rectangle(100, 50, 200, 100), ref mag, 0.1, "", ref part));
+            Assert.Equal(768 / 200.0, mag);
             Assert.Equal(200 * 100, part.Length);
             for (int row = 0; row < 100; row++)
                 Assert.Equal(frame.Skip((50 + row) * 768 + 100).Take(200), part.Skip(row * 200).Take(200));
