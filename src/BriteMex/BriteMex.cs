@@ -105,8 +105,7 @@ namespace BriteMex
         {
             try
             {
-                var result = microscope.Beams.ElectronBeam.IsOn;
-                return result;
+                return microscope.Beams.ElectronBeam.IsOn;
             }
             catch (Exception)
             {
@@ -144,8 +143,7 @@ namespace BriteMex
         {
             try
             {
-                double result = microscope.Beams.ElectronBeam.HighVoltage.Value;
-                return result;
+                return microscope.Beams.ElectronBeam.HighVoltage.Value;
             }
             catch (Exception)
             {
@@ -244,8 +242,7 @@ namespace BriteMex
         {
             try
             {
-                double result = microscope.Detector.Contrast.Value;
-                return result;
+                return microscope.Detector.Contrast.Value;
             }
             catch (Exception)
             {
@@ -270,8 +267,7 @@ namespace BriteMex
         {
             try
             {
-                double result = microscope.Detector.Brightness.Value;
-                return result;
+                return microscope.Detector.Brightness.Value;
             }
             catch (Exception)
             {
@@ -355,10 +351,9 @@ namespace BriteMex
                 imageData = image.Data;
                 if (savePath != "")
                 {
-                    string path = @savePath;
-                    string fileDir = Path.GetDirectoryName(path);
+                    string fileDir = Path.GetDirectoryName(savePath);
                     if (!Directory.Exists(fileDir)) Directory.CreateDirectory(fileDir);
-                    image.Save(path);
+                    image.Save(savePath);
                 }
                 SetSemScanExternal(false);
                 return true;
@@ -393,10 +388,9 @@ namespace BriteMex
                 imageData = image.Data;
                 if (savePath != "")
                 {
-                    string path = @savePath;
-                    string fileDir = Path.GetDirectoryName(path);
+                    string fileDir = Path.GetDirectoryName(savePath);
                     if (!Directory.Exists(fileDir)) Directory.CreateDirectory(fileDir);
-                    image.Save(path);
+                    image.Save(savePath);
                 }
                 SetSemScanExternal(false);
                 return true;
