@@ -358,7 +358,7 @@ namespace BriteMex
                 SetSemScanExternal(false);
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 SetSemScanExternal(false);
                 return false;
@@ -382,7 +382,7 @@ namespace BriteMex
                 double resolutionWidth = double.Parse(resolution.Split('x')[0]);
                 double resolutionHeight = double.Parse(resolution.Split('x')[1]);
                 mag = resolutionWidth / rect.Width;
-                AutoScript.Libraries.SdbMicroscope.Structures.Rectangle scanRect = new AutoScript.Libraries.SdbMicroscope.Structures.Rectangle((double)rect.X / resolutionWidth, (double)rect.Y / resolutionHeight, (double)rect.Width / resolutionWidth, (double)rect.Height / resolutionHeight);
+                AutoScript.Libraries.SdbMicroscope.Structures.Rectangle scanRect = new AutoScript.Libraries.SdbMicroscope.Structures.Rectangle(rect.X / resolutionWidth, rect.Y / resolutionHeight, rect.Width / resolutionWidth, rect.Height / resolutionHeight);
                 GrabFrameSettings grabSetting = new GrabFrameSettings(resolution, dwellTime, 8, scanRect);
                 AdornedImage image = microscope.Imaging.GrabFrame(grabSetting);
                 imageData = image.Data;
@@ -395,7 +395,7 @@ namespace BriteMex
                 SetSemScanExternal(false);
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
