@@ -424,10 +424,10 @@ namespace BriteMex
         {
             try
             {
-                var p1 = microscope.Specimen.Stage.CurrentPosition;
-                p1.X = x / 1000 / 1000;
-                p1.Y = y / 1000 / 1000;
-                microscope.Specimen.Stage.AbsoluteMove(p1);
+                var position = microscope.Specimen.Stage.CurrentPosition;
+                position.X = x / 1000 / 1000;
+                position.Y = y / 1000 / 1000;
+                microscope.Specimen.Stage.AbsoluteMove(position);
                 return true;
             }
             catch (System.Exception)
@@ -441,11 +441,11 @@ namespace BriteMex
         {
             try
             {
-                var p1 = microscope.Specimen.Stage.CurrentPosition;
-                p1.X = x / 1000 / 1000;
-                p1.Y = y / 1000 / 1000;
-                p1.R = r / 1000 / 1000;
-                microscope.Specimen.Stage.AbsoluteMove(p1);
+                var position = microscope.Specimen.Stage.CurrentPosition;
+                position.X = x / 1000 / 1000;
+                position.Y = y / 1000 / 1000;
+                position.R = r / 1000 / 1000;
+                microscope.Specimen.Stage.AbsoluteMove(position);
                 return true;
             }
             catch (System.Exception)
@@ -459,9 +459,9 @@ namespace BriteMex
         {
             try
             {
-                var vs1 = new VacuumSettings();
-                vs1.Mode = "HighVacuum";
-                microscope.Vacuum.Pump(vs1);
+                var vacuumSettings = new VacuumSettings();
+                vacuumSettings.Mode = "HighVacuum";
+                microscope.Vacuum.Pump(vacuumSettings);
                 return true;
             }
             catch (System.Exception)
@@ -474,11 +474,11 @@ namespace BriteMex
         {
             try
             {
-                var vs1 = new VacuumSettings();
-                vs1.Pressure = d_pressure;
-                vs1.Gas = d_gas;
-                vs1.Mode = "LowVacuum";
-                microscope.Vacuum.Pump(vs1);
+                var vacuumSettings = new VacuumSettings();
+                vacuumSettings.Pressure = d_pressure;
+                vacuumSettings.Gas = d_gas;
+                vacuumSettings.Mode = "LowVacuum";
+                microscope.Vacuum.Pump(vacuumSettings);
                 return true;
             }
             catch (System.Exception)
